@@ -377,8 +377,7 @@ namespace Overlay
         }
 
         /// <summary>
-        /// Only restores the owner's original colour and opacity. This handler does not close the
-        /// window itself.
+        /// Restores the owner's original colour and opacity, then closes the window.
         /// </summary>
         private void Cancel_Click(object sender, RoutedEventArgs e)
         {
@@ -386,6 +385,7 @@ namespace Overlay
             {
                 ((MainWindow)Owner).OpaSet(Intidx, Intopa);
             }
+            Close();
         }
 
         /// <summary>
